@@ -80,7 +80,7 @@ def test_service_answers_status_page_and_404_and_logs(tmp_path):
     finally:
         service.terminate()
         service.wait()
-    log = (tmp_path / "data" / "TropoScope.log").read_text()
+    log = log_of(tmp_path)
     for line in ("service listening on http://127.0.0.1:8765", '"GET /api/status HTTP/1.1" 200', '"GET /missing HTTP/1.1" 404'):
         assert line in log
 
